@@ -318,6 +318,7 @@ namespace SMSpaceGame
             Bullet bullet = new Bullet();
             bullet.branch = this.bullet.Clone();
             bullet.life = bulletLife;
+            bullet.oldPos = ship.TransformationReference.Position;
 
             // Move it to the location and orientation of the ship
             bullet.branch.TransformationReference.Reset();
@@ -352,8 +353,6 @@ namespace SMSpaceGame
                 // Check intersections in the new position with the old one
                 PickInfo collisionPicking = null;
                 
-                // A new bullet's oldPos is the default vector, so its first ray starts at that
-                // point, not at the ship.
                 if (environment.RayIntersection(bullets[c].oldPos, bullets[c].branch.TransformationReference.Position, ref collisionPicking) != null)
                 {
                     // The pick hits a mesh part; ArchiParent gives the cloned branch whose name is

@@ -156,6 +156,22 @@ namespace SMSpaceGame.Tests
         }
 
         [Fact]
+        public void ANewBulletMissesAnAsteroidBetweenTheOriginAndTheShip()
+        {
+            Start();
+            Step(120);
+            // Behind the ship but ahead of the camera, so that it stays where it is.
+            Vector3 between = Ship;
+            between.Length *= (Ship.Z - 300.0f) / Ship.Z;
+            RenderBranch asteroid = Place("Asteroid", 0.0f, 0.0f);
+            asteroid.TransformationReference.LocalPosition = between;
+            Plugin.Press(Key.Space);
+            Step(5);
+            Assert.Equal("Score: 0", Text("textBlockScore"));
+            Assert.Equal(between.Z, asteroid.TransformationReference.LocalPosition.Z);
+        }
+
+        [Fact]
         public void CrashesCostLivesUntilGameOverAndSpaceRestarts()
         {
             Start();
