@@ -36,7 +36,7 @@ namespace Silverlight
             lastFrame = renderingTime;
             Deployment.Current.Dispatcher.Run(Guard);
             Guard(() => CompositionTarget.OnRendering(renderingTime));
-            foreach (MediaElement media in Visible().OfType<MediaElement>().Where(m => m.Source != null).ToList())
+            foreach (MediaElement media in Visible().OfType<MediaElement>().ToList())
                 Guard(() => media.Advance(elapsed));
         }
 
