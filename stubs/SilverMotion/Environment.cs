@@ -187,7 +187,9 @@ namespace SilverMotion.EnvironmentTypes
     public class Transformation
     {
         private Vector3 position;
-        private float[] rotation = { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
+        // Rotations replace the array rather than change it, so the identity can be shared.
+        private static readonly float[] identity = { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
+        private float[] rotation = identity;
         internal float scale = 1.0f;
 
         public Vector3 LocalPosition
@@ -201,7 +203,7 @@ namespace SilverMotion.EnvironmentTypes
         public void Reset()
         {
             position = new Vector3();
-            rotation = new float[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
+            rotation = identity;
             scale = 1.0f;
         }
 
