@@ -150,7 +150,7 @@ namespace SMSpaceGame
             // ProcessWorld replace it on the first frame.
             closestGate = gate;
 
-            GenerateWord();
+            GenerateWorld();
 
             environment.Focus();
             textBlockLifes.Text = "Lifes: " + lifes.ToString();
@@ -449,7 +449,7 @@ namespace SMSpaceGame
             arrow.MaterialReference.AmbientColor = Color.FromArgb(255, (byte)(255 - b), 128, (byte)b);
         }
 
-        private void GenerateWord()
+        private void GenerateWorld()
         {
             for (int cz = 1; cz <= gatesAhead; ++cz)
             {
