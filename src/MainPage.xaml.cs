@@ -378,7 +378,7 @@ namespace SMSpaceGame
 
         private void MoveShipAndCamera(float time)
         {
-            Vector3 targetPosition = new Vector3(((float)horizontalLane + 0.5f) * laneSize, ((float)verticalLane + 0.5f) * laneSize, 0.0f);
+            Vector3 targetPosition = new Vector3((horizontalLane + 0.5f) * laneSize, (verticalLane + 0.5f) * laneSize, 0.0f);
 
             // Mimimum movement and the maximum rotation reached smoothly
             Vector3 finalPosition = new Vector3(ship.TransformationReference.LocalPosition.X, ship.TransformationReference.LocalPosition.Y, 0.0f);
@@ -446,14 +446,14 @@ namespace SMSpaceGame
             // Color shifts from red when the gate is near to blue at gatesDistance or farther:
             // distance 4000 gives b = 127.
             byte b = (byte)(255 * Math.Min(vector.Z, gatesDistance) / gatesDistance);
-            arrow.MaterialReference.AmbientColor = Color.FromArgb(255, (byte)(255 - b), 128, (byte)b);
+            arrow.MaterialReference.AmbientColor = Color.FromArgb(255, (byte)(255 - b), 128, b);
         }
 
         private void GenerateWorld()
         {
             for (int cz = 1; cz <= gatesAhead; ++cz)
             {
-                float z = (float)cz * gatesDistance;
+                float z = cz * gatesDistance;
 
                 // Central gate
                 RenderBranch gate = this.gate.Clone();
@@ -480,7 +480,7 @@ namespace SMSpaceGame
                     RenderBranch asteroid = this.asteroid.Clone();
                     asteroid.TransformationReference.LocalPosition = new Vector3(laneSize * (random.Next(horizontalLanes) + 0.5f),
                                                                                  laneSize * (random.Next(verticalLanes) + 0.5f),
-                                                                                 z + gatesDistance * ((float)i + 2.0f) / (asteroidsBetween + 3));
+                                                                                 z + gatesDistance * (i + 2.0f) / (asteroidsBetween + 3));
                     asteroid.TransformationReference.ScaleLocal(1.0f + 2.0f * (float)random.NextDouble());
                     environment.Hierarchy.Add(asteroid);
                 }
@@ -491,7 +491,7 @@ namespace SMSpaceGame
                     RenderBranch particle = this.particle.Clone();
                     particle.TransformationReference.LocalPosition = new Vector3(560 * (float)random.NextDouble(),
                                                                                  laneSize * (float)random.NextDouble(),
-                                                                                 z + gatesDistance * ((float)i + 1.0f) / (particlesBetween + 1));
+                                                                                 z + gatesDistance * (i + 1.0f) / (particlesBetween + 1));
                     environment.Hierarchy.Add(particle);
                 }
             }
